@@ -1,0 +1,58 @@
+using Xunit;
+
+namespace eDeklaracje.Tests
+{
+    [Collection("Store")]
+    public class SigningTests
+    {
+        internal const string Declaration =
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Deklaracja xmlns=\"http://crd.gov.pl/wzor/2023/12/29/13064/\">\n  <Naglowek><KodFormularza>PIT-37</KodFormularza><Rok>2024</Rok></Naglowek>\n  <PozycjeSzczegolowe><P_29>1234.56</P_29></PozycjeSzczegolowe>\n</Deklaracja>";
+
+        private readonly StoreFixture _store;
+        private readonly IEDeklaracje _library = new EDeklaracje();
+
+        public SigningTests(StoreFixture store)
+        {
+            _store = store;
+        }
+
+        [Theory]
+        [InlineData(SignType.XadesBesSha1)]
+        [InlineData(SignType.XadesBesSha256)]
+        [InlineData(SignType.XadesBesEDeklaracjeSha1)]
+        [InlineData(SignType.XadesBesEDeklaracjeSha256)]
+        public void SignedDocumentVerifiesAndAChangedOneDoesNot(SignType signType)
+        {
+            Assert.True(_library.SignDocument(signType, Declaration, _store.Signer.Thumbprint, out string signed, out int error, out string details), details);
+            Assert.Equal(0, error);
+            Assert.Equal("", details);
+
+            Assert.True(_library.VerifySignedDocument(signType, signed, out bool valid, out error, out details), details);
+            Assert.True(valid);
+
+            string changed = signed.Replace("1234.56", "9234.56");
+            Assert.NotEqual(signed, changed);
+            Assert.True(_library.VerifySignedDocument(signType, changed, out valid, out error, out details), details);
+            Assert.False(valid);
+        }
+
+        [Fact]
+        public void SignDocumentReportsWhatIsMissing()
+        {
+            Assert.False(_library.SignDocument(SignType.XadesBesSha1, null, _store.Signer.Thumbprint, out string signed, out int error, out string details));
+            Assert.Equal((int)ErrorCode.E04BrakDokumentu, error);
+            Assert.Equal("E04BrakDokumentu", details);
+            Assert.Null(signed);
+
+            Assert.False(_library.SignDocument(SignType.XadesBesSha1, Declaration, null, out signed, out error, out details));
+            Assert.Equal((int)ErrorCode.E05BrakCertyfikatu, error);
+
+            Assert.False(_library.SignDocument(SignType.XadesBesSha1, Declaration, "00112233445566778899AABBCCDDEEFF00112233", out signed, out error, out details));
+            Assert.Equal((int)ErrorCode.E02NieZnalezionoCertyfikatu, error);
+
+            Assert.False(_library.SignDocument(SignType.XadesBesSha1, Declaration, _store.NoKey.Thumbprint, out signed, out error, out details));
+            Assert.Equal((int)ErrorCode.E03BrakKluczaPrywatnego, error);
+            Assert.Null(signed);
+        }
+    }
+}

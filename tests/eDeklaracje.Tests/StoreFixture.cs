@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace eDeklaracje.Tests
+{
+    /// <summary>
+    /// Certificates made with openssl and put into Mono's CurrentUser "My" store for the tests,
+    /// taken out of it again afterwards.
+    /// </summary>
+    public sealed class StoreFixture : IDisposable
+    {
+        public const string Password = "test";
+
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "edeklaracje-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>In the store with its private key.</summary>
+        public readonly X509Certificate2 Signer;
+        /// <summary>In the store without a private key.</summary>
+        public readonly X509Certificate2 NoKey;
+        /// <summary>In the store, its subject without a CN.</summary>
+        public readonly X509Certificate2 NoCn;
+        /// <summary>In the store, its validity ended.</summary>
+        public readonly X509Certificate2 Expired;
+
+        public StoreFixture()
+        {
+            Directory.CreateDirectory(Folder);
+            Signer = MakeCertificate("signer", "/C=PL/O=Firma/CN=Jan Kowalski");
+            NoKey = MakeCertificate("nokey", "/C=PL/CN=Bez Klucza");
+            NoCn = MakeCertificate("nocn", "/C=PL/O=Firma bez nazwy");
+            Run("openssl", "x509 -in nokey.pem -signkey nokey.key -days -1 -out expired.pem");
+            Expired = new X509Certificate2(Path.Combine(Folder, "expired.pem"));
+
+            Run("certmgr", "-add -c -p " + Password + " My signer.pfx");
+            Run("certmgr", "-importKey -c -p " + Password + " My signer.pfx");
+            WithStore(store => store.AddRange(new X509Certificate2Collection(new[] { NoKey, NoCn, Expired })));
+        }
+
+        public string PathOf(string fileName) => Path.Combine(Folder, fileName);
+
+        /// <summary>
+        /// A self-signed certificate with its key in NAME.key and NAME.pem, and in NAME.pfx with
+        /// the password, NAME-nopass.pfx without one and NAME-nokey.pfx without the key.
+        /// </summary>
+        private X509Certificate2 MakeCertificate(string name, string subject)
+        {
+            const string legacy = "-keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj \"{subject}\" -keyout {name}.key -out {name}.pem");
+            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -inkey {name}.key -passout pass:{Password} -out {name}.pfx");
+            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -inkey {name}.key -passout pass: -out {name}-nopass.pfx");
+            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -nokeys -passout pass: -out {name}-nokey.pfx");
+            return new X509Certificate2(PathOf(name + ".pem"));
+        }
+
+        private void Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments)
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException(program + " " + arguments + ": " + output);
+            }
+        }
+
+        private static void WithStore(Action<X509Store> action)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            try { action(store); }
+            finally { store.Close(); }
+        }
+
+        public void Dispose()
+        {
+            WithStore(store => store.RemoveRange(new X509Certificate2Collection(new[] { Signer, NoKey, NoCn, Expired })));
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    [CollectionDefinition("Store")]
+    public class StoreCollection : ICollectionFixture<StoreFixture>
+    {
+    }
+}
