@@ -117,10 +117,9 @@ namespace eDeklaracje
         {
             string certificateName = cert.Subject;
             // Takes the text after the first "CN=" up to the next comma. For example, "CN=Jan,
-            // O=X" gives "Jan". If "CN" is absent, IndexOf with a start index of -1 throws before
-            // the check below, so a subject without CN ends as an error.
+            // O=X" gives "Jan". If "CN" is absent, the subject is returned as it is.
             int cnIndex = certificateName.IndexOf("CN", StringComparison.Ordinal);
-            int localNameIndex = certificateName.IndexOf(",", cnIndex, StringComparison.Ordinal);
+            int localNameIndex = cnIndex > -1 ? certificateName.IndexOf(",", cnIndex, StringComparison.Ordinal) : -1;
             if (cnIndex > -1) certificateName =
                 certificateName.Substring(cnIndex + 3, localNameIndex > -1 ? localNameIndex - cnIndex - 3 : certificateName.Length - cnIndex - 3);
 
@@ -834,13 +833,12 @@ namespace eDeklaracje
             try
             {
                 if (document == null) throw new Exception(GetErrorMessage(ref error, ErrorCode.E04BrakDokumentu));
-                X509Certificate2 cert = new X509Certificate2();
                 // pfxDataLength bytes are copied from unmanaged memory. The caller must keep
                 // pfxDataPtr valid for at least that many bytes during the call.
                 var data = new byte[pfxDataLength];
                 Marshal.Copy(pfxDataPtr, data, 0, pfxDataLength);
-                // Import without a password only accepts PFX data that has no password.
-                cert.Import(data);
+                // Without a password only PFX data that has no password is accepted.
+                X509Certificate2 cert = new X509Certificate2(data);
 
                 if (cert.HasPrivateKey == false) throw new Exception(GetErrorMessage(ref error, ErrorCode.E03BrakKluczaPrywatnego));
 
@@ -1076,8 +1074,7 @@ namespace eDeklaracje
 
             try
             {
-                X509Certificate2 certificate = new X509Certificate2();
-                certificate.Import(filePath, filePassword, X509KeyStorageFlags.Exportable);
+                X509Certificate2 certificate = new X509Certificate2(filePath, filePassword, X509KeyStorageFlags.Exportable);
 
                 pfxDataPtr = Marshal.UnsafeAddrOfPinnedArrayElement(certificate.Export(X509ContentType.Pfx), 0);
                 pfxDataLength = certificate.Export(X509ContentType.Pfx).Length;
