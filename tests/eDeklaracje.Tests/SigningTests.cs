@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace eDeklaracje.Tests
@@ -51,6 +54,39 @@ namespace eDeklaracje.Tests
             Assert.Equal((int)ErrorCode.E02NieZnalezionoCertyfikatu, error);
 
             Assert.False(_library.SignDocument(SignType.XadesBesSha1, Declaration, _store.NoKey.Thumbprint, out signed, out error, out details));
+            Assert.Equal((int)ErrorCode.E03BrakKluczaPrywatnego, error);
+            Assert.Null(signed);
+        }
+
+        private bool SignWithPfx(string pfxFile, string document, out string signed, out int error, out string details)
+        {
+            byte[] pfx = File.ReadAllBytes(_store.PathOf(pfxFile));
+            GCHandle pinned = GCHandle.Alloc(pfx, GCHandleType.Pinned);
+            try
+            {
+                return _library.SignDocumentByDatabaseCert(SignType.XadesBesSha256, document, pinned.AddrOfPinnedObject(), pfx.Length, out signed, out error, out details);
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        [Fact]
+        public void PfxBytesSignAVerifiableDocument()
+        {
+            Assert.True(SignWithPfx("signer-nopass.pfx", Declaration, out string signed, out int error, out string details), details);
+            Assert.True(_library.VerifySignedDocument(SignType.XadesBesSha256, signed, out bool valid, out error, out details), details);
+            Assert.True(valid);
+        }
+
+        [Fact]
+        public void SignDocumentByDatabaseCertReportsWhatIsMissing()
+        {
+            Assert.False(SignWithPfx("signer-nopass.pfx", null, out string signed, out int error, out _));
+            Assert.Equal((int)ErrorCode.E04BrakDokumentu, error);
+
+            Assert.False(SignWithPfx("signer-nokey.pfx", Declaration, out signed, out error, out _));
             Assert.Equal((int)ErrorCode.E03BrakKluczaPrywatnego, error);
             Assert.Null(signed);
         }
