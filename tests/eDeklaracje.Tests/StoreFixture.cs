@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -13,6 +14,10 @@ namespace eDeklaracje.Tests
     public sealed class StoreFixture : IDisposable
     {
         public const string Password = "test";
+
+        /// <summary>Mono's key-pair store, where certmgr puts the keys of store certificates.</summary>
+        private static readonly string KeyPairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs");
+        private readonly string[] _keyPairsBefore = Directory.Exists(KeyPairs) ? Directory.GetFiles(KeyPairs) : new string[0];
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "edeklaracje-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -83,6 +88,7 @@ namespace eDeklaracje.Tests
         public void Dispose()
         {
             WithStore(store => store.RemoveRange(new X509Certificate2Collection(new[] { Signer, NoKey, NoCn, Expired })));
+            foreach (string keyPair in Directory.GetFiles(KeyPairs).Except(_keyPairsBefore)) File.Delete(keyPair);
             Directory.Delete(Folder, true);
         }
     }
