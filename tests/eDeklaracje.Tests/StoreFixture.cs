@@ -34,6 +34,11 @@ namespace eDeklaracje.Tests
         {
             Directory.CreateDirectory(Folder);
             Signer = MakeCertificate("signer", "/C=PL/O=Firma/CN=Jan Kowalski");
+            // signer.pfx with the password, signer-nopass.pfx without one, signer-nokey.pfx without the key.
+            const string legacy = "-keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            Run("openssl", $"pkcs12 -export {legacy} -in signer.pem -inkey signer.key -passout pass:{Password} -out signer.pfx");
+            Run("openssl", $"pkcs12 -export {legacy} -in signer.pem -inkey signer.key -passout pass: -out signer-nopass.pfx");
+            Run("openssl", $"pkcs12 -export {legacy} -in signer.pem -nokeys -passout pass: -out signer-nokey.pfx");
             NoKey = MakeCertificate("nokey", "/C=PL/CN=Bez Klucza");
             NoCn = MakeCertificate("nocn", "/C=PL/O=Firma bez nazwy");
             Run("openssl", "x509 -in nokey.pem -signkey nokey.key -days -1 -out expired.pem");
@@ -47,16 +52,11 @@ namespace eDeklaracje.Tests
         public string PathOf(string fileName) => Path.Combine(Folder, fileName);
 
         /// <summary>
-        /// A self-signed certificate with its key in NAME.key and NAME.pem, and in NAME.pfx with
-        /// the password, NAME-nopass.pfx without one and NAME-nokey.pfx without the key.
+        /// A self-signed certificate with its key in NAME.key and NAME.pem.
         /// </summary>
         private X509Certificate2 MakeCertificate(string name, string subject)
         {
-            const string legacy = "-keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
             Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj \"{subject}\" -keyout {name}.key -out {name}.pem");
-            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -inkey {name}.key -passout pass:{Password} -out {name}.pfx");
-            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -inkey {name}.key -passout pass: -out {name}-nopass.pfx");
-            Run("openssl", $"pkcs12 -export {legacy} -in {name}.pem -nokeys -passout pass: -out {name}-nokey.pfx");
             return new X509Certificate2(PathOf(name + ".pem"));
         }
 
