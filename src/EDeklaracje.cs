@@ -625,9 +625,8 @@ namespace eDeklaracje
 
             try
             {
-                // The document is encoded with the system ANSI code page (Encoding.Default), not
-                // UTF-8, before sending.
-                byte[] signDoc = Encoding.Default.GetBytes(signedDocument);
+                // The document is sent as UTF-8, the encoding its XML declaration names.
+                byte[] signDoc = Encoding.UTF8.GetBytes(signedDocument);
 
                 // ServicePointManager settings are process-wide, so they also affect any other
                 // HTTP traffic in the host process. Each send and request method sets them again
@@ -675,7 +674,7 @@ namespace eDeklaracje
 
             try
             {
-                byte[] signDoc = Encoding.Default.GetBytes(signedDocument);
+                byte[] signDoc = Encoding.UTF8.GetBytes(signedDocument);
                 // The attachment must be valid Base64. A FormatException is reported through
                 // PrepareException with error -1.
                 byte[] signAttachment = Convert.FromBase64String(attachment_B64);
@@ -723,7 +722,7 @@ namespace eDeklaracje
 
             try
             {
-                byte[] signDoc = Encoding.Default.GetBytes(document);
+                byte[] signDoc = Encoding.UTF8.GetBytes(document);
 
                 ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificatesCallback;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //TLS security protocol
@@ -1004,7 +1003,8 @@ namespace eDeklaracje
                     readerSettings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
                     // Failures while building the schema set are tagged E08 before being rethrown,
                     // and PrepareException keeps that code.
-                    readerSettings.Schemas.Add(null, XmlReader.Create(schemaUrl));
+                    using (XmlReader schemaReader = XmlReader.Create(schemaUrl))
+                        readerSettings.Schemas.Add(null, schemaReader);
                 }
                 catch (Exception ex)
                 {
@@ -1012,9 +1012,9 @@ namespace eDeklaracje
                     throw new Exception(ex.Message);
                 }
 
-                // The document is read with the system ANSI code page, while an XML declaration in
-                // it may name another encoding.
-                using (var reader = XmlReader.Create(new MemoryStream(Encoding.Default.GetBytes(document)), readerSettings))
+                // The document is read as the text it already is, whatever encoding its XML
+                // declaration names.
+                using (var reader = XmlReader.Create(new StringReader(document), readerSettings))
                 {
                     while (reader.Read());
                 }
@@ -1063,6 +1063,15 @@ namespace eDeklaracje
 
         public string GetVersion() => GetType().Assembly.GetName().Version.ToString();
 
+        // The bytes are copied to unmanaged memory, so the returned pointers stay valid after the
+        // call; the caller releases each of them with Marshal.FreeHGlobal.
+        private static IntPtr CopyToUnmanagedMemory(byte[] data)
+        {
+            IntPtr dataPtr = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, dataPtr, data.Length);
+            return dataPtr;
+        }
+
         public bool GetPfxBytesFromFile(string filePath, string filePassword, out IntPtr contextDataPtr,
             out int contextDataLength, out IntPtr pfxDataPtr, out int pfxDataLength, out int error, out string errorDetails)
         {
@@ -1076,10 +1085,11 @@ namespace eDeklaracje
             {
                 X509Certificate2 certificate = new X509Certificate2(filePath, filePassword, X509KeyStorageFlags.Exportable);
 
-                pfxDataPtr = Marshal.UnsafeAddrOfPinnedArrayElement(certificate.Export(X509ContentType.Pfx), 0);
-                pfxDataLength = certificate.Export(X509ContentType.Pfx).Length;
+                byte[] pfxData = certificate.Export(X509ContentType.Pfx);
+                pfxDataPtr = CopyToUnmanagedMemory(pfxData);
+                pfxDataLength = pfxData.Length;
 
-                contextDataPtr = Marshal.UnsafeAddrOfPinnedArrayElement(certificate.RawData, 0);
+                contextDataPtr = CopyToUnmanagedMemory(certificate.RawData);
                 contextDataLength = certificate.RawData.Length;
             }
             catch (Exception ex)
@@ -1103,10 +1113,11 @@ namespace eDeklaracje
             try
             {
                 X509Certificate2 certificate = GetCertificate(ref error, thumbprint);
-                pfxDataPtr = Marshal.UnsafeAddrOfPinnedArrayElement(certificate.Export(X509ContentType.Pfx), 0);
-                pfxDataLength = certificate.Export(X509ContentType.Pfx).Length;
+                byte[] pfxData = certificate.Export(X509ContentType.Pfx);
+                pfxDataPtr = CopyToUnmanagedMemory(pfxData);
+                pfxDataLength = pfxData.Length;
 
-                contextDataPtr = Marshal.UnsafeAddrOfPinnedArrayElement(certificate.RawData, 0);
+                contextDataPtr = CopyToUnmanagedMemory(certificate.RawData);
                 contextDataLength = certificate.RawData.Length;
             }
             catch (CryptographicException cex)

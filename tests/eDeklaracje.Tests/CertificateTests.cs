@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Xml;
 using Xunit;
@@ -22,6 +24,38 @@ namespace eDeklaracje.Tests
             var bytes = new byte[length];
             Marshal.Copy(data, bytes, 0, length);
             return bytes;
+        }
+
+        // A native caller keeps the returned pointers where the GC does not look and reads the
+        // bytes later, after collections have handed freed managed memory out again.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private IntPtr[] PfxBytesFromFile(out int contextLength, out int pfxLength)
+        {
+            Assert.True(_library.GetPfxBytesFromFile(_store.PathOf("signer.pfx"), StoreFixture.Password, out IntPtr context, out contextLength, out IntPtr pfx, out pfxLength, out _, out string details), details);
+            return new[] { context, pfx };
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private IntPtr[] PfxBytesFromStorage(out int contextLength, out int pfxLength)
+        {
+            Assert.True(_library.GetPfxBytesFromStorage(_store.Signer.Thumbprint, out IntPtr context, out contextLength, out IntPtr pfx, out pfxLength, out _, out string details), details);
+            return new[] { context, pfx };
+        }
+
+        // Reads the bytes only after a collection and new allocations have taken up any freed
+        // managed memory, then frees them as the caller must.
+        private void AssertHeldBytesAreTheSignersCertificateAndPfx(IntPtr[] held, int contextLength, int pfxLength)
+        {
+            GC.Collect();
+            var filler = new byte[4096][];
+            for (int i = 0; i < filler.Length; i++)
+                filler[i] = Enumerable.Repeat((byte)0xAA, 1000).ToArray();
+
+            Assert.Equal(_store.Signer.RawData, Bytes(held[0], contextLength));
+            // A PFX is one DER sequence that fills its bytes.
+            Assert.Equal(new byte[] { 0x30, 0x82, (byte)((pfxLength - 4) >> 8), (byte)(pfxLength - 4) }, Bytes(held[1], 4));
+            Marshal.FreeHGlobal(held[0]);
+            Marshal.FreeHGlobal(held[1]);
         }
 
         [Fact]
@@ -83,11 +117,10 @@ namespace eDeklaracje.Tests
         [Fact]
         public void PfxFileGivesTheCertificateAndPfxBytes()
         {
-            Assert.True(_library.GetPfxBytesFromFile(_store.PathOf("signer.pfx"), StoreFixture.Password, out IntPtr context, out int contextLength, out IntPtr pfx, out int pfxLength, out int error, out string details), details);
-            Assert.Equal(_store.Signer.RawData, Bytes(context, contextLength));
-            Assert.True(pfxLength > 0);
+            IntPtr[] held = PfxBytesFromFile(out int contextLength, out int pfxLength);
+            AssertHeldBytesAreTheSignersCertificateAndPfx(held, contextLength, pfxLength);
 
-            Assert.False(_library.GetPfxBytesFromFile(_store.PathOf("signer.pfx"), "wrong", out context, out contextLength, out pfx, out pfxLength, out error, out details));
+            Assert.False(_library.GetPfxBytesFromFile(_store.PathOf("signer.pfx"), "wrong", out _, out _, out _, out _, out int error, out string details));
             Assert.Equal(-1, error);
             Assert.NotEmpty(details);
         }
@@ -95,10 +128,10 @@ namespace eDeklaracje.Tests
         [Fact]
         public void StoreGivesTheCertificateBytes()
         {
-            Assert.True(_library.GetPfxBytesFromStorage(_store.Signer.Thumbprint, out IntPtr context, out int contextLength, out IntPtr pfx, out int pfxLength, out int error, out string details), details);
-            Assert.Equal(_store.Signer.RawData, Bytes(context, contextLength));
+            IntPtr[] held = PfxBytesFromStorage(out int contextLength, out int pfxLength);
+            AssertHeldBytesAreTheSignersCertificateAndPfx(held, contextLength, pfxLength);
 
-            Assert.False(_library.GetPfxBytesFromStorage(Unknown, out context, out contextLength, out pfx, out pfxLength, out error, out details));
+            Assert.False(_library.GetPfxBytesFromStorage(Unknown, out _, out _, out _, out _, out int error, out _));
             Assert.Equal((int)ErrorCode.E02NieZnalezionoCertyfikatu, error);
         }
     }

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace eDeklaracje.Tests
@@ -95,6 +97,11 @@ namespace eDeklaracje.Tests
             Assert.True(_library.SendUnsignDocument(_url, TimeOut, SigningTests.Declaration, out string refId, out int status, out _, out int error, out string details), details);
             Assert.Equal(100, status);
             Assert.NotEmpty(refId);
+
+            // The UPO names the digest of the bytes that came in: the declaration in UTF-8.
+            Assert.True(_library.RequestUpo(_url, TimeOut, refId, out status, out _, out string upo, out error, out details), details);
+            using (var sha256 = SHA256.Create())
+                Assert.Contains("<SkrotDokumentu>" + Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(SigningTests.Declaration))) + "</SkrotDokumentu>", upo);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace eDeklaracje.Tests
     public class SigningTests
     {
         internal const string Declaration =
-            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Deklaracja xmlns=\"http://crd.gov.pl/wzor/2023/12/29/13064/\">\n  <Naglowek><KodFormularza>PIT-37</KodFormularza><Rok>2024</Rok></Naglowek>\n  <PozycjeSzczegolowe><P_29>1234.56</P_29></PozycjeSzczegolowe>\n</Deklaracja>";
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Deklaracja xmlns=\"http://crd.gov.pl/wzor/2023/12/29/13064/\">\n  <Naglowek><KodFormularza>PIT-37</KodFormularza><Rok>2024</Rok><Urzad>Urząd Skarbowy Łódź-Bałuty</Urzad></Naglowek>\n  <PozycjeSzczegolowe><P_29>1234.56</P_29></PozycjeSzczegolowe>\n</Deklaracja>";
 
         private readonly StoreFixture _store;
         private readonly IEDeklaracje _library = new EDeklaracje();

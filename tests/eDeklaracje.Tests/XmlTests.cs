@@ -9,6 +9,7 @@ namespace eDeklaracje.Tests
             "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\">" +
             "<xs:element name=\"Deklaracja\"><xs:complexType><xs:sequence>" +
             "<xs:element name=\"Kwota\" type=\"xs:decimal\"/>" +
+            "<xs:element name=\"Waluta\" type=\"xs:string\" fixed=\"zł\" minOccurs=\"0\"/>" +
             "</xs:sequence></xs:complexType></xs:element></xs:schema>";
 
         private readonly IEDeklaracje _library = new EDeklaracje();
@@ -22,6 +23,7 @@ namespace eDeklaracje.Tests
             {
                 Assert.True(_library.ValidateXmlWithSchema(schemaFile, "<Deklaracja><Kwota>12.50</Kwota></Deklaracja>", out int error, out string details), details);
                 Assert.Equal(0, error);
+                Assert.True(_library.ValidateXmlWithSchema(schemaFile, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Deklaracja><Kwota>12.50</Kwota><Waluta>zł</Waluta></Deklaracja>", out error, out details), details);
 
                 Assert.False(_library.ValidateXmlWithSchema(schemaFile, "<Deklaracja><Kwota>dużo</Kwota></Deklaracja>", out error, out details));
                 Assert.Equal((int)ErrorCode.E06DokumentXmlNiePrzeszedlWalidacji, error);
