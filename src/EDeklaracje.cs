@@ -207,17 +207,17 @@ namespace eDeklaracje
             signatureElement.SetAttribute("Id", "Signature-Id-1");
             signatureDocument.AppendChild(signatureElement);
 
-            KeyInfoX509Data keyInfo = new KeyInfoX509Data();
+            KeyInfoX509Data issuerSerialData = new KeyInfoX509Data();
             X509IssuerSerial xis = new X509IssuerSerial
             {
                 IssuerName = certificate.IssuerName.Name,
                 SerialNumber = certificate.SerialNumber
             };
-            keyInfo.AddIssuerSerial(xis.IssuerName, xis.SerialNumber);
+            issuerSerialData.AddIssuerSerial(xis.IssuerName, xis.SerialNumber);
 
             // Reads the issuer name and serial back from KeyInfoX509Data, so the text written into
             // xades:IssuerSerial is the form that class stores.
-            xis = (X509IssuerSerial)keyInfo.IssuerSerials[0];
+            xis = (X509IssuerSerial)issuerSerialData.IssuerSerials[0];
 
             // Create following xml for signature file:
             //<xades:QualifyingProperties ...>
@@ -267,18 +267,17 @@ namespace eDeklaracje
 
             XmlElement digestValueElement = signatureDocument.CreateElement("ds:DigestValue", DSIG_NS);
 
-            Byte[] sha1Hash;
+            Byte[] certificateHash;
 
             // The certificate digest algorithm must agree with the DigestMethod URI written just
-            // above. SHA-256 pairs with xmlenc#sha256 and SHA-1 pairs with xmldsig#sha1. The
-            // variable keeps the name sha1Hash in both branches.
+            // above. SHA-256 pairs with xmlenc#sha256 and SHA-1 pairs with xmldsig#sha1.
             if (useSha256)
-                sha1Hash = new SHA256CryptoServiceProvider().ComputeHash(certificate.RawData);
+                certificateHash = new SHA256CryptoServiceProvider().ComputeHash(certificate.RawData);
             else
-                sha1Hash = new SHA1CryptoServiceProvider().ComputeHash(certificate.RawData);
+                certificateHash = new SHA1CryptoServiceProvider().ComputeHash(certificate.RawData);
 
-            XmlText signatureValueText = signatureDocument.CreateTextNode(Convert.ToBase64String(sha1Hash));
-            digestValueElement.AppendChild(signatureValueText);
+            XmlText digestValueText = signatureDocument.CreateTextNode(Convert.ToBase64String(certificateHash));
+            digestValueElement.AppendChild(digestValueText);
 
             certDigestElement.AppendChild(digestValueElement);
 
@@ -309,10 +308,10 @@ namespace eDeklaracje
             signatureElement.AppendChild(documentElement);
             // End of deklaracje custom part
 
-            KeyInfo KeyInfo = new KeyInfo();
+            KeyInfo keyInfo = new KeyInfo();
             KeyInfoX509Data keyInfoData = new KeyInfoX509Data();
             keyInfoData.AddCertificate(certificate);
-            KeyInfo.AddClause(keyInfoData);
+            keyInfo.AddClause(keyInfoData);
 
             var signedXml = new System.Security.Cryptography.Xml.SignedXml(signatureDocument)
             {
@@ -338,7 +337,7 @@ namespace eDeklaracje
             else
                 signedXml.SigningKey = certificate.PrivateKey;
 
-            signedXml.KeyInfo = KeyInfo;
+            signedXml.KeyInfo = keyInfo;
 
             // The first reference covers the SignedProperties element, which binds the signing
             // certificate digest and issuer/serial into the signature. Its URI must match the Id
@@ -400,9 +399,9 @@ namespace eDeklaracje
             doc.PreserveWhitespace = true;
 
             KeyInfo keyInfo = new KeyInfo();
-            KeyInfoX509Data KeyInfoData = new KeyInfoX509Data();
-            KeyInfoData.AddCertificate(certificate);
-            keyInfo.AddClause(KeyInfoData);
+            KeyInfoX509Data keyInfoData = new KeyInfoX509Data();
+            keyInfoData.AddCertificate(certificate);
+            keyInfo.AddClause(keyInfoData);
 
             HSSignedXml signedXml = new HSSignedXml(doc)
             {
@@ -430,15 +429,15 @@ namespace eDeklaracje
             String XADES_NS = "http://uri.etsi.org/01903/v1.3.2#";
             String DSIG_NS = "http://www.w3.org/2000/09/xmldsig#";
 
-            KeyInfoX509Data keyInfoData = new KeyInfoX509Data();
+            KeyInfoX509Data issuerSerialData = new KeyInfoX509Data();
             X509IssuerSerial xis = new X509IssuerSerial
             {
                 IssuerName = certificate.IssuerName.Name,
                 SerialNumber = certificate.SerialNumber
             };
-            keyInfoData.AddIssuerSerial(xis.IssuerName, xis.SerialNumber);
+            issuerSerialData.AddIssuerSerial(xis.IssuerName, xis.SerialNumber);
 
-            xis = (X509IssuerSerial)keyInfoData.IssuerSerials[0];
+            xis = (X509IssuerSerial)issuerSerialData.IssuerSerials[0];
 
             // In this variant the XAdES properties go into a DataObject inside the signature, and
             // the signature is appended to the end of the declaration's own root (enveloped). This
@@ -483,15 +482,15 @@ namespace eDeklaracje
 
             XmlElement digestValueElement = doc.CreateElement("ds", "DigestValue", DSIG_NS);
 
-            Byte[] sha1Hash;
+            Byte[] certificateHash;
 
             if (useSha256)
-                sha1Hash = new SHA256CryptoServiceProvider().ComputeHash(certificate.RawData);
+                certificateHash = new SHA256CryptoServiceProvider().ComputeHash(certificate.RawData);
             else
-                sha1Hash = new SHA1CryptoServiceProvider().ComputeHash(certificate.RawData);
+                certificateHash = new SHA1CryptoServiceProvider().ComputeHash(certificate.RawData);
 
-            XmlText signatureValueText = doc.CreateTextNode(Convert.ToBase64String(sha1Hash));
-            digestValueElement.AppendChild(signatureValueText);
+            XmlText digestValueText = doc.CreateTextNode(Convert.ToBase64String(certificateHash));
+            digestValueElement.AppendChild(digestValueText);
 
             certDigestElement.AppendChild(digestValueElement);
 
