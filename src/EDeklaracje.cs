@@ -136,9 +136,7 @@ namespace eDeklaracje
                 if (thumbprint == null) throw new Exception(GetErrorMessage(ref error, ErrorCode.E05BrakCertyfikatu));
                 if (thumbprint.Length == 0) throw new Exception(GetErrorMessage(ref error, ErrorCode.E05BrakCertyfikatu));
 
-                const StoreName storeName = StoreName.My;
-                var storeLocation = StoreLocation.CurrentUser;
-                st = new X509Store(storeName, storeLocation);
+                st = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 st.Open(OpenFlags.OpenExistingOnly);
 
                 X509Certificate2Collection foundCertList =
@@ -313,7 +311,7 @@ namespace eDeklaracje
             keyInfoData.AddCertificate(certificate);
             keyInfo.AddClause(keyInfoData);
 
-            var signedXml = new System.Security.Cryptography.Xml.SignedXml(signatureDocument)
+            var signedXml = new SignedXml(signatureDocument)
             {
                 Signature =
                 {
@@ -322,7 +320,7 @@ namespace eDeklaracje
 
                 SignedInfo =
                 {
-                    CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigC14NTransformUrl
+                    CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl
                 }
             };
 
@@ -342,7 +340,7 @@ namespace eDeklaracje
             // The first reference covers the SignedProperties element, which binds the signing
             // certificate digest and issuer/serial into the signature. Its URI must match the Id
             // set on signedPropertiesElement.
-            System.Security.Cryptography.Xml.Reference reference = new System.Security.Cryptography.Xml.Reference("#SignedProperties-Id-1")
+            Reference reference = new Reference("#SignedProperties-Id-1")
             {
                 Type = "http://uri.etsi.org/01903#SignedProperties"
             };
@@ -356,7 +354,7 @@ namespace eDeklaracje
 
             // The second reference covers the enveloped declaration through the Id "Dokument" on
             // its ds:Object wrapper.
-            System.Security.Cryptography.Xml.Reference reference2 = new System.Security.Cryptography.Xml.Reference("#Dokument");
+            Reference reference2 = new Reference("#Dokument");
 
             if (useSha256)
                 reference2.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
@@ -412,7 +410,7 @@ namespace eDeklaracje
 
                 SignedInfo =
                 {
-                    CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigC14NTransformUrl
+                    CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl
                 }
             };
 
@@ -521,7 +519,7 @@ namespace eDeklaracje
             // An empty URI references the whole document. The enveloped-signature transform
             // removes the signature element from that digest, so appending the signature
             // afterwards does not invalidate it.
-            System.Security.Cryptography.Xml.Reference reference = new System.Security.Cryptography.Xml.Reference { Uri = "" };
+            Reference reference = new Reference { Uri = "" };
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 
             if (useSha256)
@@ -529,7 +527,7 @@ namespace eDeklaracje
 
             signedXml.AddReference(reference);
 
-            System.Security.Cryptography.Xml.Reference reference2 = new System.Security.Cryptography.Xml.Reference
+            Reference reference2 = new Reference
             {
                 Uri = "#my_signed_properties_id",
                 Type = "http://uri.etsi.org/01903#SignedProperties"
