@@ -81,7 +81,7 @@ namespace eDeklaracje
             return ((currentDate >= cert.NotBefore) && (currentDate <= cert.NotAfter));
         }
 
-        private X509Certificate2 SelectCertificate(ref int error, IntPtr hwndParent, String title, String pMessage)
+        private X509Certificate2 SelectCertificate(ref int error, IntPtr hwndParent, String title, String message)
         {
             X509Store st = null;
             try
@@ -98,14 +98,14 @@ namespace eDeklaracje
                         selectCertificatesList.Add(cert);
                 }
 
-                X509Certificate2Collection fcollection =
-                    X509Certificate2UI.SelectFromCollection(selectCertificatesList, title, pMessage, X509SelectionFlag.SingleSelection, hwndParent);
+                X509Certificate2Collection selectedCertificates =
+                    X509Certificate2UI.SelectFromCollection(selectCertificatesList, title, message, X509SelectionFlag.SingleSelection, hwndParent);
 
                 // Cancelling the dialog yields an empty collection, reported as E01. So the public
                 // SelectCertificate never sees a null certificate from here.
-                if (fcollection.Count == 0) throw new Exception(GetErrorMessage(ref error, ErrorCode.E01NieWybranoCertyfikatu));
+                if (selectedCertificates.Count == 0) throw new Exception(GetErrorMessage(ref error, ErrorCode.E01NieWybranoCertyfikatu));
 
-                return fcollection[0];
+                return selectedCertificates[0];
             }
             finally
             {
@@ -552,7 +552,7 @@ namespace eDeklaracje
         }
 
         //in case ssl security is allowed (for backward compatibility TLS1.2 recommended)
-        private bool TrustAllCertificatesCallback(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        private bool ValidateServerCertificate(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             // With no _mSslData configured, only a certificate with no policy errors is accepted.
             // Otherwise the server certificate's Subject parts, split on commas, are compared
@@ -628,7 +628,7 @@ namespace eDeklaracje
                 // ServicePointManager settings are process-wide, so they also affect any other
                 // HTTP traffic in the host process. Each send and request method sets them again
                 // before its call.
-                ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificatesCallback;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //TLS security protocol
 
                 GateService gateService = new GateService(url);
@@ -676,7 +676,7 @@ namespace eDeklaracje
                 // PrepareException with error -1.
                 byte[] signAttachment = Convert.FromBase64String(attachment_B64);
 
-                ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificatesCallback;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //TLS security protocol
 
                 GateService gateService = new GateService(url);
@@ -719,9 +719,9 @@ namespace eDeklaracje
 
             try
             {
-                byte[] signDoc = Encoding.UTF8.GetBytes(document);
+                byte[] documentBytes = Encoding.UTF8.GetBytes(document);
 
-                ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificatesCallback;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //TLS security protocol
 
                 GateService gateService = new GateService(url);
@@ -730,7 +730,7 @@ namespace eDeklaracje
 
                 sendUnsignDocument sendDocumentType = new sendUnsignDocument
                 {
-                    document = signDoc
+                    document = documentBytes
                 };
 
                 sendUnsignDocumentResponse sendDocumentResponse = gateService.sendUnsignDocument(sendDocumentType);
@@ -761,7 +761,7 @@ namespace eDeklaracje
             _mError = 0;
             try
             {
-                ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificatesCallback;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; //TLS security protocol
 
                 GateService gateService = new GateService(url);
@@ -1144,15 +1144,15 @@ namespace eDeklaracje
             // Create the XslCompiledTransform object.
             try
             {
-                using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(xslStyleSheet)))
+                using (var styleSheetStream = new MemoryStream(Encoding.UTF8.GetBytes(xslStyleSheet)))
                 using (var xmlStream = new MemoryStream(Encoding.UTF8.GetBytes(sourceXml)))
-                using (XmlReader xmlReader = XmlReader.Create(memoryStream))
+                using (XmlReader styleSheetReader = XmlReader.Create(styleSheetStream))
                 using (XmlReader reader = XmlReader.Create(xmlStream))
                 {
                     XslCompiledTransform myXslTrans = new XslCompiledTransform();
                     // XSLT script and document() are left at XslCompiledTransform defaults, which
                     // disable them.
-                    myXslTrans.Load(xmlReader);
+                    myXslTrans.Load(styleSheetReader);
                     using (var stringWriter = new StringWriter())
                     {
                         // The transform's own output settings are cloned so their method and
