@@ -1086,8 +1086,9 @@ namespace eDeklaracje
                 pfxDataPtr = CopyToUnmanagedMemory(pfxData);
                 pfxDataLength = pfxData.Length;
 
-                contextDataPtr = CopyToUnmanagedMemory(certificate.RawData);
-                contextDataLength = certificate.RawData.Length;
+                byte[] contextData = certificate.RawData;
+                contextDataPtr = CopyToUnmanagedMemory(contextData);
+                contextDataLength = contextData.Length;
             }
             catch (Exception ex)
             {
@@ -1114,8 +1115,9 @@ namespace eDeklaracje
                 pfxDataPtr = CopyToUnmanagedMemory(pfxData);
                 pfxDataLength = pfxData.Length;
 
-                contextDataPtr = CopyToUnmanagedMemory(certificate.RawData);
-                contextDataLength = certificate.RawData.Length;
+                byte[] contextData = certificate.RawData;
+                contextDataPtr = CopyToUnmanagedMemory(contextData);
+                contextDataLength = contextData.Length;
             }
             catch (CryptographicException cex)
             {
